@@ -269,6 +269,7 @@ namespace JalveTor
                     c.seedMM = pointsMMcalc[i];
                 }
                 c.typeIdx = 0;
+                c.typeCalcified = 1;
 
                 if (!File.Exists(c.fileName))
                 {
@@ -286,6 +287,7 @@ namespace JalveTor
                     c.seedMM = pointsMMsolid[i];
                 }
                 c.typeIdx = 1;
+                c.typeSolid = 1;
 
                 if (!File.Exists(c.fileName))
                 {
@@ -303,6 +305,7 @@ namespace JalveTor
                     c.seedMM = pointsMMmixed[i];
                 }
                 c.typeIdx = 2;
+                c.typeMixed = 1;
 
                 if (!File.Exists(c.fileName))
                 {
@@ -320,6 +323,7 @@ namespace JalveTor
                     c.seedMM = pointsMMggo[i];
                 }
                 c.typeIdx = 3;
+                c.typeGGO = 1;
 
                 if (!File.Exists(c.fileName))
                 {
@@ -329,8 +333,8 @@ namespace JalveTor
                 trainCases.Add(c);
             }
 
-            // K-NN examples are compared through their typeX flags, which are not set from these
-            // lists here.
+            // K-NN examples are compared through their typeX flags, set above from the list each
+            // file came in.
             pte.initClassiferKnn(trainCases, saveDebugInfo);
 
             pte.statusLine = "initialized from " + pte.classExamples.Count.ToString() + " classExamples";
