@@ -413,9 +413,12 @@ namespace JalveTor
             // classExamples stays empty.
             if ((RFreadFileName != null) && RFreadFileName.Length > 0)
             {
-                // A named but missing forest file leaves randomForest unset while classiferMode is
-                // already 1.
-                if (!File.Exists(RFreadFileName)) return;
+                // A named but missing forest file leaves the estimator untrained.
+                if (!File.Exists(RFreadFileName))
+                {
+                    this.classiferMode = -1;
+                    return;
+                }
 
                 randomForest = new RandomForest(RFreadFileName);
                 return;
@@ -664,6 +667,13 @@ namespace JalveTor
         public int estimate(IImageVolume16bitSlices im, DoublePoint3D pMM, out double pCalc, out double pSolid, out double pMixed, out double pGGO)
         {
             DoublePoint3D centroid;
+            // Only a forest answers here: an untrained or K-NN estimator gives -1, as the kBest
+            // overload does when untrained.
+            if (this.classiferMode != 1)
+            {
+                pCalc = pSolid = pMixed = pGGO = -1;
+                return -1;
+            }
             return estimate_RF(im, pMM, out pCalc, out pSolid, out pMixed, out pGGO, out centroid);
         }
         //-------------------------------------------------------------------------------------

@@ -13,8 +13,10 @@ namespace JalveTor
     {
       if (im == null) return;
       if (sliceNr < 0 || sliceNr >= im.NrOfVoxelsZ) return;
-      Image img = gdiBitmapFromImageRW_gray(im, sliceNr, levelHU, windowHU);
-      img.Save(fileName);
+      using (Image img = gdiBitmapFromImageRW_gray(im, sliceNr, levelHU, windowHU))
+      {
+        img.Save(fileName);
+      }
     }
     public static void savePngSliceImageAxial(IImageVolume16bitSlices im, String fileName, DoublePoint3D seedMM, int levelHU, int windowHU)
     {
@@ -23,25 +25,27 @@ namespace JalveTor
       // nearest slice index.
       int sliceNr = (int)Math.Round(seedMM.z / im.VoxelSizeZ);
       if (sliceNr < 0 || sliceNr >= im.NrOfVoxelsZ) return;
-      Bitmap img = gdiBitmapFromImageRW_gray(im, sliceNr, levelHU, windowHU);
-      int xx = (int)Math.Round(seedMM.x / im.VoxelSizeX);
-      int yy = (int)Math.Round(seedMM.y / im.VoxelSizeY);
-      // Each crosshair line is drawn only when its coordinate falls inside the slice.
-      if (yy >= 0 && yy < im.NrOfVoxelsY)
+      using (Bitmap img = gdiBitmapFromImageRW_gray(im, sliceNr, levelHU, windowHU))
       {
-        for (int xStep = 0; xStep < im.NrOfVoxelsX; xStep++)
+        int xx = (int)Math.Round(seedMM.x / im.VoxelSizeX);
+        int yy = (int)Math.Round(seedMM.y / im.VoxelSizeY);
+        // Each crosshair line is drawn only when its coordinate falls inside the slice.
+        if (yy >= 0 && yy < im.NrOfVoxelsY)
         {
-          img.SetPixel(xStep, yy, Color.Cyan);
+          for (int xStep = 0; xStep < im.NrOfVoxelsX; xStep++)
+          {
+            img.SetPixel(xStep, yy, Color.Cyan);
+          }
         }
-      }
-      if (xx >= 0 && xx < im.NrOfVoxelsX)
-      {
-        for (int yStep = 0; yStep < im.NrOfVoxelsY; yStep++)
+        if (xx >= 0 && xx < im.NrOfVoxelsX)
         {
-          img.SetPixel(xx, yStep, Color.Cyan);
+          for (int yStep = 0; yStep < im.NrOfVoxelsY; yStep++)
+          {
+            img.SetPixel(xx, yStep, Color.Cyan);
+          }
         }
+        img.Save(fileName);
       }
-      img.Save(fileName);
     }
     private static Bitmap gdiBitmapFromImageRW_gray(IImageVolume16bitSlices im, int sliceNr, int levelHU, int windowHU)
     {

@@ -69,6 +69,12 @@ namespace JalveTor.Tests
             Assert.Equal("initialized from 0 classExamples", read.statusLine);
             ImageRWslices16 im = Voi.Make(3, 5, 7);
             Assert.Equal(Scores(te, im), Scores(read, im));
+
+            PRHBGnoduleTypeEstimator2D none = new PRHBGnoduleTypeEstimator2D(null, null, null, null, null, null, null, null, false,
+                0, 0, 0, false, null, Path.Combine(dir, "none.bin"), null, out oob, null);
+            double pCalc, pSolid, pMixed, pGGO;
+            DoublePoint3D centroid;
+            Assert.Equal(-1, none.estimate(im, Voi.Centre(im), 3, out pCalc, out pSolid, out pMixed, out pGGO, out centroid));
         }
 
         [Fact]
@@ -85,6 +91,7 @@ namespace JalveTor.Tests
                 double pCalc, pSolid, pMixed, pGGO;
                 DoublePoint3D centroid;
                 Assert.Equal(-1, untrained.estimate(im, Voi.Centre(im), 3, out pCalc, out pSolid, out pMixed, out pGGO, out centroid));
+                Assert.Equal(-1, untrained.estimate(im, Voi.Centre(im), out pCalc, out pSolid, out pMixed, out pGGO));
 
                 Voi.WriteExamples(Path.Combine(dir, "NoduleTypeExamples2D"));
                 PRHBGnoduleTypeEstimator2D trained = new PRHBGnoduleTypeEstimator2D();
