@@ -21,8 +21,7 @@ namespace JalveTor
   /// </summary>
   public static NoduleTypeEstimator2DmultiSlice readSavedForest(string fileName)
   {
-   bool exists = File.Exists(fileName);
-   if (!exists) return null;
+   if (!File.Exists(fileName)) return null;
 
    NoduleTypeEstimator2DmultiSlice forest = new NoduleTypeEstimator2DmultiSlice();
    if (fileName.EndsWith("gz") || fileName.EndsWith("xml"))

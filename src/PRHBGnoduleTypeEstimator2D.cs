@@ -639,7 +639,7 @@ namespace JalveTor
                 ImageRWslices16 vIm = new ImageRWslices16(fi.FullName);
                 if (vIm.NrOfVoxelsZ > 1)
                 {
-                    IImageVolume16bitSlices cIm = new ImageRWslices16(vIm.NrOfVoxelsX, vIm.NrOfVoxelsY, 1, vIm.VoxelSizeX, vIm.VoxelSizeY, vIm.VoxelSizeZ);
+                    ImageRWslices16 cIm = new ImageRWslices16(vIm.NrOfVoxelsX, vIm.NrOfVoxelsY, 1, vIm.VoxelSizeX, vIm.VoxelSizeY, vIm.VoxelSizeZ);
                     int zIdx = vIm.NrOfVoxelsZ / 2;
                     for (int y = 0; y < vIm.NrOfVoxelsY; y++)
                     {
@@ -658,7 +658,7 @@ namespace JalveTor
                     // Creates missing output folders so the mirrored structure can be written.
                     if (!cIdFi.Directory.Exists) cIdFi.Directory.Create();
 
-                    (cIm as ImageRWslices16).WriteIdsImage(cIdFileName);
+                    cIm.WriteIdsImage(cIdFileName);
                 }
             }
         }
@@ -744,7 +744,7 @@ namespace JalveTor
             }
 
             // The seed is converted back to mm for the caller.
-            centroid = new DoublePoint3D(seed.x * im.VoxelSizeX, seed.y * im.VoxelSizeY, seed.z * im.VoxelSizeZ); ;
+            centroid = new DoublePoint3D(seed.x * im.VoxelSizeX, seed.y * im.VoxelSizeY, seed.z * im.VoxelSizeZ);
 
             // The test histogram gets the same cumulative row normalisation as the stored
             // examples, otherwise the distances would not be comparable.
@@ -829,7 +829,7 @@ namespace JalveTor
                 newSeed = new IntPoint3D(cen);
             }
 
-            centroid = new DoublePoint3D(seed.x * im.VoxelSizeX, seed.y * im.VoxelSizeY, seed.z * im.VoxelSizeZ); ;
+            centroid = new DoublePoint3D(seed.x * im.VoxelSizeX, seed.y * im.VoxelSizeY, seed.z * im.VoxelSizeZ);
 
             normalizeRadialHist2D(c.radialHistIm2D, c.histWeights);
 
@@ -1222,9 +1222,8 @@ namespace JalveTor
                     }
                 }
             }
-            double[] results = resultsList.ToArray();
 
-            return results;
+            return resultsList.ToArray();
         }
         //-------------------------------------------------------------------------------------
         public static int getLaplace3Dclamped(IImageVolume16bitSlices image, IntPoint3D p, int clampValHigh)
@@ -1647,13 +1646,13 @@ namespace JalveTor
                     }
 
                     radsUnscaled.Add(rayRadMM[cr]);
-                    centsByRadUnscaled_next.Add((double)rayMaxValDif[cr]);
+                    centsByRadUnscaled_next.Add(rayMaxValDif[cr]);
 
                     if (rayRadMM[cr] <= maxRadMM)
                     {
                         for (int h = 0; h < centsTmp.Count; h++)
                         {
-                            centsByRadUnscaled.Add((double)centsTmp[h]);
+                            centsByRadUnscaled.Add(centsTmp[h]);
                         }
                         radStatUnscaled_Sum += rayMaxValDif[cr];
                     }

@@ -52,13 +52,12 @@ namespace JalveTor
       int nrOfColumns = im.NrOfVoxelsX;
       int nrOfRows = im.NrOfVoxelsY;
       Bitmap img = new Bitmap(nrOfColumns, nrOfRows);
-      int zStep = sliceNr;
       for (int yStep = 0; yStep < nrOfRows; yStep++)
       {
         for (int xStep = 0; xStep < nrOfColumns; xStep++)
         {
           // Stored voxel values are offset by the volume's intercept to give Hounsfield units.
-          double Hu = im[zStep, yStep, xStep] + im.Intercept;
+          double Hu = im[sliceNr, yStep, xStep] + im.Intercept;
           // Grey rises linearly from 0 at level - window/2 to 255 at level + window/2 and is
           // clamped outside that range; windowHU / 2 is integer division. Example: level -600,
           // window 1500 puts the black point at -1350 HU, so -600 HU maps to 127.
