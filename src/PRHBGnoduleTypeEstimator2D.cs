@@ -438,10 +438,6 @@ namespace JalveTor
                                                (im.NrOfVoxelsZ / 2) * im.VoxelSizeZ);
                 }
 
-                ImageRWslices16 debugSegIm3d = new ImageRWslices16(im.NrOfVoxelsX, im.NrOfVoxelsY, 50, im.VoxelSizeX, im.VoxelSizeY, im.VoxelSizeZ);
-                ImageRWfloatSlices debugProbIm3d = new ImageRWfloatSlices(im.NrOfVoxelsX, im.NrOfVoxelsY, 3, im.VoxelSizeX,
-                                                                            im.VoxelSizeY, im.VoxelSizeZ);
-
                 // mm divided by voxel size gives voxel indices, which the ray code expects.
                 IntPoint3D seed = new IntPoint3D(seedMM.x / im.VoxelSizeX, seedMM.y / im.VoxelSizeY, seedMM.z / im.VoxelSizeZ);
                 // The first pass uses the given seed. The returned centroid can serve as a better
@@ -554,9 +550,6 @@ namespace JalveTor
 
                 FileInfo fi = new FileInfo(c.fileName);
 
-                ImageRWslices16 debugSegIm3d = new ImageRWslices16(im.NrOfVoxelsX, im.NrOfVoxelsY, 50, im.VoxelSizeX, im.VoxelSizeY, im.VoxelSizeZ);
-                ImageRWfloatSlices debugProbIm3d = new ImageRWfloatSlices(im.NrOfVoxelsX, im.NrOfVoxelsY, 3, im.VoxelSizeX,
-                                                                            im.VoxelSizeY, im.VoxelSizeZ);
                 IntPoint3D seed = new IntPoint3D(seedMM.x / im.VoxelSizeX, seedMM.y / im.VoxelSizeY, seedMM.z / im.VoxelSizeZ);
                 c.radialHistIm2D = makeRayHistIm2D(im, seed, this.histMaxRadMM, out c.histWeights, out var cen);
                 IntPoint3D newSeed = new IntPoint3D(cen);
@@ -2122,7 +2115,7 @@ namespace JalveTor
                         DoublePoint3D pointB = sMM + rayRadMM[iNext] * rays[iNext];
                         if (rayRadMM[iNext] > maxRadMM) pointB = sMM + rayRadMMlastValid[iNext] * rays[iNext];
                         // The threshold index is the slice. With 20-wide bins it reaches at most
-                        // 44, within the 50 slices allocated by the training code.
+                        // 44, so segIm needs at least 45 slices.
                         drawLine(segIm, pointA, pointB, histIdx / maxvalFloor);
                     }
 
