@@ -1373,10 +1373,10 @@ namespace JalveTor
         //-------------------------------------------------------------------------------------
         private static double[] makeRadialBivariateHist(IImageVolume16bitSlices im, IntPoint3D seed, double maxRadMM)
         {
-            double maxValueForHist = 100; double radBinSizeMM = 1;
-            int nrRadBins = 1200;
+            double valBinSize = 100; double radBinSizeMM = 1;
+            int maxValueForHist = 1200;
             int maxRadBin = (int)Math.Ceiling(maxRadMM / radBinSizeMM);
-            int nrMaxValBins = (int) Math.Ceiling(nrRadBins / maxValueForHist);
+            int nrMaxValBins = (int) Math.Ceiling(maxValueForHist / valBinSize);
             double[] curImage = new double[maxRadBin * nrMaxValBins];
 
             #region clac curvature image
@@ -1388,20 +1388,20 @@ namespace JalveTor
                 for (int x = Math.Max(0, seed.x - seedRadLenMM.x); x <= Math.Min(im.NrOfVoxelsX - 1, seed.x + seedRadLenMM.x); x++)
                 {
                     int value = im[zIdx, y, x];
-                    int curvature = ImageVolumeUtilities.GetLaplaceSimpleClamped(im, x, y, zIdx, nrRadBins);
+                    int curvature = ImageVolumeUtilities.GetLaplaceSimpleClamped(im, x, y, zIdx, maxValueForHist);
                     double dxMM = (x - seed.x) * im.VoxelSizeX;
                     double dyMM = (y - seed.y) * im.VoxelSizeY;
                     DoubleVector3D dP = new DoubleVector3D((x - seed.x) * im.VoxelSizeX,
                                                             (y - seed.y) * im.VoxelSizeY,
                                                                            0);
-                    DoubleVector3D gradP = ImageVolumeUtilities.GetGradVectorSimpleClamped(im, x, y, zIdx, nrRadBins);
+                    DoubleVector3D gradP = ImageVolumeUtilities.GetGradVectorSimpleClamped(im, x, y, zIdx, maxValueForHist);
                     // A negative dot product between the gradient and the offset from the seed
                     // means the intensity rises toward the seed.
                     if (gradP * dP < 0)
                     {
                         double dMM = Math.Sqrt(dxMM * dxMM + dyMM * dyMM);
                         int dmmIdx = (int)Math.Round(dMM / radBinSizeMM);
-                        int iValIdx = (int)Math.Round(value / maxValueForHist);
+                        int iValIdx = (int)Math.Round(value / valBinSize);
                         // Values from 1150 upward round to index 12 or more and are dropped, as
                         // are distances that round to maxRadBin or beyond.
                         if ((dmmIdx < maxRadBin) && (iValIdx < nrMaxValBins)) curImage[dmmIdx * nrMaxValBins + iValIdx]++;
